@@ -42,7 +42,7 @@ namespace ValheimFrameGen
             }
             // The patches go in only after the shaders load, so nothing is captured without a
             // material to draw it with.
-            _harmony.PatchAll(typeof(VegetationPatches));
+            _harmony.CreateClassProcessor(typeof(VegetationPatches)).Patch();
             // Objects spawned before the patches are picked up from the scene's instance table.
             if (ZNetScene.instance != null)
                 foreach (var view in ZNetSceneViews(ZNetScene.instance).Values)

@@ -38,11 +38,12 @@ namespace ValheimFrameGen
                 _superResOff = false;
                 _upscaleFrom = _frame;
             };
-            _harmony = HarmonyLib.Harmony.CreateAndPatchAll(typeof(UpscalingPatches), Guid);
+            _harmony = new HarmonyLib.Harmony(Guid);
+            _harmony.CreateClassProcessor(typeof(UpscalingPatches)).Patch();
             // Must run after patching, because the transpilers record their findings in _sizeReads
             // while they are applied.
             UpscalingPatches.KeepSizeReadsTogether();
-            _harmony.PatchAll(typeof(OutputPostPatches));
+            _harmony.CreateClassProcessor(typeof(OutputPostPatches)).Patch();
             Camera.onPostRender += OnPostRender;
         }
 
@@ -59,7 +60,7 @@ namespace ValheimFrameGen
             UpdateMipBias(1f);
             UpdateSsao();
             Camera.onPostRender -= OnPostRender;
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
 
         private static void UpdateUpscaling()
