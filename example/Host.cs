@@ -42,9 +42,11 @@ public static class Host
         game.AddComponent<Hud>().m_loadingScreen = new GameObject("LoadingGUI", typeof(CanvasGroup)).GetComponent<CanvasGroup>();
         game.GetComponent<Hud>().m_loadingScreen.gameObject.SetActive(false);
         new GameObject("Player", typeof(Player)).transform.position = new Vector3(0, 0, 0);
-        for (var i = 0; i < 3; i++)
-            game.GetComponent<ZNetScene>().CreateObject(new ZDO { m_prefab = () => Tree(new Vector3(i * 10 - 10, 0, 20)) });
+        for (var i = 0; i < 3; i++) game.GetComponent<ZNetScene>().CreateObject(Zdo(i * 10 - 10));
     }
+
+    // a tree the world holds, 20 m ahead
+    public static ZDO Zdo(float x) => new ZDO { m_prefab = () => Tree(new Vector3(x, 0, 20)) };
 
     private static GameObject Tree(Vector3 at)
     {

@@ -64,9 +64,11 @@ namespace UnityEngine.PostProcessing
 
     public sealed class ReconstructionFilter
     {
+        /// <summary>The shutter angle the last blur was made with.</summary>
+        public float LastShutterAngle;
         public bool IsSupported() => true;
         public void ProcessImage(PostProcessingContext context, CommandBuffer cb, ref MotionBlurModel.Settings settings,
-            RenderTargetIdentifier source, RenderTargetIdentifier destination, Material material) { }
+            RenderTargetIdentifier source, RenderTargetIdentifier destination, Material material) => LastShutterAngle = settings.shutterAngle;
     }
 
     public sealed class FrameBlendingFilter
@@ -81,15 +83,17 @@ namespace UnityEngine.PostProcessing
         public MotionBlurModel model;
         public ReconstructionFilter reconstructionFilter = new ReconstructionFilter();
         public FrameBlendingFilter frameBlendingFilter = new FrameBlendingFilter();
-        /// <summary>The shutter angle the last PopulateCommandBuffer worked with.</summary>
-        public float LastShutterAngle;
         public bool active
         {
             [MethodImpl(MethodImplOptions.NoInlining)]
             get => model.enabled && (model.settings.shutterAngle > 0f || model.settings.frameBlending > 0f);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void PopulateCommandBuffer(CommandBuffer cb) => LastShutterAngle = model.settings.shutterAngle;
+        public void PopulateCommandBuffer(CommandBuffer cb)
+        {
+            var settings = model.settings;
+            reconstructionFilter.ProcessImage(context, cb, ref settings, BuiltinRenderTextureType.CameraTarget, BuiltinRenderTextureType.CameraTarget, null);
+        }
     }
 
     public sealed class PostProcessingBehaviour : MonoBehaviour

@@ -73,6 +73,9 @@ sealed class Run : IDisposable
         return type.GetMethods(Any).First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(target, args);
     }
 
+    public object Find(string type)
+        => Type("UnityEngine.Object").GetMethod("FindAnyObjectByType").MakeGenericMethod(Type(type)).Invoke(null, null);
+
     /// <summary>A plug-in static by name.</summary>
     public object this[string member] => Get("ValheimFrameGen.Plugin", member);
 
