@@ -19,7 +19,6 @@ namespace UnityEngine.Rendering
         public static implicit operator RenderTargetIdentifier(Texture t) => new RenderTargetIdentifier(t);
         public static implicit operator RenderTargetIdentifier(int id) => new RenderTargetIdentifier(id);
         public static implicit operator RenderTargetIdentifier(BuiltinRenderTextureType type) => new RenderTargetIdentifier(type);
-        public override string ToString() => _target?.ToString() ?? "none";
     }
 
     public sealed class CommandBuffer

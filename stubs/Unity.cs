@@ -401,9 +401,7 @@ namespace UnityEngine
         private static T Global<T>(int id) => Globals.TryGetValue(id, out var v) && v is T t ? t : default;
         public static Vector4 GetGlobalVector(int id) => Global<Vector4>(id);
         public static void SetGlobalVector(int id, Vector4 v) => Globals[id] = v;
-        public static void SetGlobalVector(string name, Vector4 v) => Globals[PropertyToID(name)] = v;
         public static float GetGlobalFloat(int id) => Global<float>(id);
-        public static void SetGlobalFloat(string name, float v) => Globals[PropertyToID(name)] = v;
         public static Texture GetGlobalTexture(int id) => Global<Texture>(id);
         public static void SetGlobalTexture(int id, Texture t) => Globals[id] = t;
         public static void SetGlobalTexture(string name, Texture t) => Globals[PropertyToID(name)] = t;
@@ -437,8 +435,6 @@ namespace UnityEngine
     public sealed class AssetBundle : Object
     {
         private static readonly HashSet<string> Loaded = new HashSet<string>();
-        private readonly string _content;
-        private AssetBundle(string content) { _content = content; }
         // as Unity: a bundle whose content is already loaded does not load again (null, and an error logged)
         public static AssetBundle LoadFromMemory(byte[] binary)
         {
@@ -448,11 +444,10 @@ namespace UnityEngine
                 Console.WriteLine("[Error  :   Unity] The AssetBundle can't be loaded because another AssetBundle with the same files is already loaded.");
                 return null;
             }
-            return new AssetBundle(content);
+            return new AssetBundle();
         }
         // the stand-in holds no art: an asset is a shader named after it
         public T LoadAsset<T>(string name) where T : Object => typeof(T) == typeof(Shader) ? (T)(Object)Shader.Named(name) : null;
-        public void Unload(bool unloadAllLoadedObjects) { Loaded.Remove(_content); Destroy(this); }
     }
 
     public static class Graphics
