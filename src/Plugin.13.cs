@@ -194,7 +194,7 @@ namespace ValheimFrameGen
             {
                 if (!_hudlessRt || _hudlessRt.width != Screen.width || _hudlessRt.height != Screen.height)
                 {
-                    if (_hudlessRt) _hudlessRt.Release();
+                    if (_hudlessRt) { _hudlessRt.Release(); Object.Destroy(_hudlessRt); }
                     _hudlessRt = new RenderTexture(Screen.width, Screen.height, 0, RenderTextureFormat.ARGB32,
                         RenderTextureReadWrite.sRGB)
                     { name = "ValheimFrameGen HUD-less" };
@@ -212,7 +212,7 @@ namespace ValheimFrameGen
             }
             else
             {
-                if (_hudlessRt) { _hudlessRt.Release(); _hudlessRt = null; }
+                if (_hudlessRt) { _hudlessRt.Release(); Object.Destroy(_hudlessRt); _hudlessRt = null; }
                 _hudlessCb.SetRenderTarget(BuiltinRenderTextureType.CameraTarget);
             }
             if (!OnVulkan)

@@ -27,7 +27,7 @@ namespace ValheimFrameGen
         {
             // Rebuilt only when the screen size changes; the native pointer is refreshed with it.
             if (_srOut && _srOut.width == Screen.width && _srOut.height == Screen.height) return;
-            if (_srOut) _srOut.Release();
+            if (_srOut) { _srOut.Release(); Object.Destroy(_srOut); }
             // Random write lets the native side write the output as an unordered-access texture.
             _srOut = new RenderTexture(Screen.width, Screen.height, 0, RenderTextureFormat.ARGBHalf,
                 RenderTextureReadWrite.Linear)
@@ -42,8 +42,8 @@ namespace ValheimFrameGen
         {
             // Both textures are sized together, so checking _final also covers _postIn.
             if (_final && _final.width == Screen.width && _final.height == Screen.height) return;
-            if (_postIn) _postIn.Release();
-            if (_final) _final.Release();
+            if (_postIn) { _postIn.Release(); Object.Destroy(_postIn); }
+            if (_final) { _final.Release(); Object.Destroy(_final); }
             _postIn = new RenderTexture(Screen.width, Screen.height, 0,
                 RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear)
             { name = "ValheimFrameGen post input" };
@@ -73,7 +73,7 @@ namespace ValheimFrameGen
             var changed = !_opaque || _opaque.width != cam.pixelWidth || _opaque.height != cam.pixelHeight;
             if (changed)
             {
-                if (_opaque) _opaque.Release();
+                if (_opaque) { _opaque.Release(); Object.Destroy(_opaque); }
                 _opaque = new RenderTexture(cam.pixelWidth, cam.pixelHeight, 0,
                     RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear)
                 { name = "ValheimFrameGen opaque colour" };
@@ -103,7 +103,7 @@ namespace ValheimFrameGen
         {
             if (!_srIn || _srIn.width != source.width || _srIn.height != source.height)
             {
-                if (_srIn) _srIn.Release();
+                if (_srIn) { _srIn.Release(); Object.Destroy(_srIn); }
                 _srIn = new RenderTexture(source.width, source.height, 0,
                     RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear)
                 { name = "ValheimFrameGen DLSS input" };

@@ -82,7 +82,18 @@ public class JobTests
         Assert.Equal(Math.Log(2 / 3.0, 2) - 1, (float)run["_bias"], 3);
         Assert.Contains("post-processing at 2560x1440", run.Log);
         Assert.DoesNotContain("[Warning", run.Log);
+        // a new screen size replaces the plug-in's textures and leaves none of the old ones behind
+        var textures = Textures(run);
+        run.Set("UnityEngine.Screen", "width", 1920);
+        run.Set("UnityEngine.Screen", "height", 1080);
+        run.Frames(2);
+        Assert.Equal(1920, run.Get(run["_final"], "width"));
+        Assert.Equal(textures, Textures(run));
     }
+
+    // the plug-in's own render textures still alive
+    private static int Textures(Run run) => ((object[])run.Type("UnityEngine.Resources").GetMethod("FindObjectsOfTypeAll")
+        .MakeGenericMethod(run.Type("UnityEngine.RenderTexture")).Invoke(null, null)).Count(t => t.ToString().StartsWith("ValheimFrameGen"));
 
     [Fact]
     public void FrameGenerationFollowsTheGame()
