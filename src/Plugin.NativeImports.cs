@@ -1,7 +1,7 @@
 /*
  * Declares the entry points of the two native libraries with matching signatures: Dx for the
  * Direct3D 11 build and Vk for the Vulkan build. Apart from Vk.VFG_SetRefreshRate, which only the
- * Vulkan build has, these are reached through the wrappers in input-data.cs, which choose by
+ * Vulkan build has, these are reached through the wrappers in Plugin.Native.cs, which choose by
  * OnVulkan. Every import uses the C calling convention. A missing library or entry point surfaces
  * at the first call as DllNotFoundException or EntryPointNotFoundException, which OnFrameStart and
  * CheckAbi catch.
