@@ -2,11 +2,6 @@
  * Turns off the ambient occlusion effect's downsampling while upscaling runs and gives it back
  * afterwards. It only switches back a Downsample flag that it turned off itself.
  */
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.PostProcessing;
-using UnityEngine.Rendering;
-
 namespace ValheimFrameGen
 {
     public partial class Plugin

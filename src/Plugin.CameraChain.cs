@@ -4,11 +4,8 @@
  */
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.PostProcessing;
 using UnityEngine.Rendering;
-using BepInEx;
 
 namespace ValheimFrameGen
 {

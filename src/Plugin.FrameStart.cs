@@ -4,12 +4,6 @@
  * the frame, sends every setting and then decides whether frame generation is wanted.
  */
 using System;
-using BepInEx;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.PostProcessing;
-using UnityEngine.Rendering;
-using Object = UnityEngine.Object;
 
 namespace ValheimFrameGen
 {

@@ -9,8 +9,6 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using HarmonyLib;
-using BepInEx;
 using UnityEngine;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;

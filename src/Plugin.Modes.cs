@@ -1,9 +1,6 @@
 /*
  * Tables for the upscaling modes and presets, and the state UpdateUpscaling derives from them.
  */
-using HarmonyLib;
-using UnityEngine;
-
 namespace ValheimFrameGen
 {
     public partial class Plugin

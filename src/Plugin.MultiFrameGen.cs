@@ -3,9 +3,6 @@
  * installed, on a device named Blackwell, or on a GeForce RTX of series 50 or higher.
  */
 using System;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace ValheimFrameGen

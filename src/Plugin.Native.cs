@@ -4,10 +4,6 @@
  * because P/Invoke loads a library at its first call.
  */
 using System;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.PostProcessing;
-using UnityEngine.Rendering;
 
 namespace ValheimFrameGen
 {

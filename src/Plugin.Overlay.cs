@@ -5,8 +5,6 @@
  * at one of six positions. The counters are running totals, so each line is the difference since
  * the last sample divided by the seconds elapsed.
  */
-using BepInEx.Configuration;
-
 namespace ValheimFrameGen
 {
     public partial class Plugin

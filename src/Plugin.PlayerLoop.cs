@@ -6,7 +6,6 @@
  * around FinishFrameRendering. The steps are recognised by their marker types, so RemoveLoop
  * filters them from whatever loop is current.
  */
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.Rendering;
 

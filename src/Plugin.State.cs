@@ -5,10 +5,7 @@
  * reach constants.
  */
 using System;
-using System.Runtime.InteropServices;
-using HarmonyLib;
 using BepInEx;
-using BepInEx.Configuration;
 namespace ValheimFrameGen
 {
     [BepInPlugin(Guid, Name, Version)]

@@ -9,10 +9,8 @@
  */
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.PostProcessing;

@@ -11,10 +11,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
-using UnityEngine.PostProcessing;
 using UnityEngine.Rendering;
 using Object = UnityEngine.Object;
 
