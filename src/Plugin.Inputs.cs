@@ -221,11 +221,11 @@ namespace ValheimFrameGen
             // The Vulkan HUD-less ring is allocated on first use; each slot holds frame, padding
             // and the texture pointer.
             if (_hudlessEvents == IntPtr.Zero) _hudlessEvents = Marshal.AllocHGlobal(8 * HudlessEventSize);
-            var hat = _hudlessEvents + (_nextHudlessEvent++ % 8) * HudlessEventSize;
-            Marshal.WriteInt32(hat, 0, (int)_frame);
-            Marshal.WriteInt32(hat, 4, 0);
-            Marshal.WriteIntPtr(hat, 8, _hudlessPtr);
-            _hudlessCb.IssuePluginEventAndData(_renderEvent, 2, hat);
+            var hudlessAt = _hudlessEvents + (_nextHudlessEvent++ % 8) * HudlessEventSize;
+            Marshal.WriteInt32(hudlessAt, 0, (int)_frame);
+            Marshal.WriteInt32(hudlessAt, 4, 0);
+            Marshal.WriteIntPtr(hudlessAt, 8, _hudlessPtr);
+            _hudlessCb.IssuePluginEventAndData(_renderEvent, 2, hudlessAt);
         }
 
         private static int _prevCameraMode;
@@ -259,8 +259,8 @@ namespace ValheimFrameGen
         {
             var a = _constants;
             var gpuProj = GL.GetGPUProjectionMatrix(cam.nonJitteredProjectionMatrix, false);
-            var ltw = cam.cameraToWorldMatrix;
-            var camPos = (Vector3)ltw.GetColumn(3);
+            var cameraToWorld = cam.cameraToWorldMatrix;
+            var camPos = (Vector3)cameraToWorld.GetColumn(3);
             var tr = cam.transform;
             var mode = CameraMode();
             var cut = mode != _prevCameraMode;
@@ -277,22 +277,22 @@ namespace ValheimFrameGen
             if (noReprojection)
             {
                 _prevProj = gpuProj;
-                _prevCameraToWorld = ltw;
+                _prevCameraToWorld = cameraToWorld;
             }
             // Both matrices are made relative to this frame's position: the current one keeps only
             // its rotation, and the previous one carries the position difference.
-            var rot = ltw; rot.SetColumn(3, new Vector4(0f, 0f, 0f, 1f));
+            var rot = cameraToWorld; rot.SetColumn(3, new Vector4(0f, 0f, 0f, 1f));
             var rotPrev = _prevCameraToWorld;
             var dPos = (Vector3)_prevCameraToWorld.GetColumn(3) - camPos;
             rotPrev.SetColumn(3, new Vector4(dPos.x, dPos.y, dPos.z, 1f));
             var projInv = gpuProj.inverse;
             // This frame's clip space to the previous frame's: unproject, camera to world, world
             // to the previous camera, project.
-            var freezeClipToClip = _prevProj * rotPrev.inverse * rot * projInv;
+            var clipToClip = _prevProj * rotPrev.inverse * rot * projInv;
             Write(a, 0, gpuProj);
             Write(a, 16, projInv);
-            Write(a, 32, freezeClipToClip);
-            Write(a, 48, freezeClipToClip.inverse);
+            Write(a, 32, clipToClip);
+            Write(a, 48, clipToClip.inverse);
             var prj = cam.projectionMatrix;
             var nonJit = cam.nonJitteredProjectionMatrix;
             // The jitter is recovered from the projection's offset in pixels, the inverse of
@@ -318,7 +318,7 @@ namespace ValheimFrameGen
                 _self.Logger.LogWarning($"frame {_frame}: constants refused ({constantsReady})");
             // Kept for the next frame's reprojection.
             _prevProj = gpuProj;
-            _prevCameraToWorld = ltw;
+            _prevCameraToWorld = cameraToWorld;
             _prevFrame = _frame;
         }
 

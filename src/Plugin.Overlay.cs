@@ -10,7 +10,7 @@ namespace ValheimFrameGen
     public partial class Plugin
     {
         private const float OverlayPeriod = 0.5f;
-        private const float OverlayText = 22f;
+        private const float OverlayFontSize = 22f;
         private const float OverlayMargin = 14f;
         private static readonly string[] OverlayPlaces = { "Top left", "Top", "Top right", "Bottom left", "Bottom", "Bottom right" };
 
@@ -60,7 +60,7 @@ namespace ValheimFrameGen
                 // A high sorting order keeps the label above the game's own screen-space canvases.
                 canvas.sortingOrder = 29000;
                 ValheimMods.Shared.Theme.GameScale(_overlayRoot);
-                _overlayLabel = ValheimMods.Shared.Theme.Text(_overlayRoot.transform, "", OverlayText,
+                _overlayLabel = ValheimMods.Shared.Theme.Text(_overlayRoot.transform, "", OverlayFontSize,
                     UnityEngine.Color.white, align: TMPro.TextAlignmentOptions.Left);
                 _overlayLabel.overflowMode = TMPro.TextOverflowModes.Overflow;
                 ValheimMods.Shared.Theme.Contour(_overlayLabel);

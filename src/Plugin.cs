@@ -284,9 +284,9 @@ namespace ValheimFrameGen
             => System.Text.RegularExpressions.Regex.IsMatch(
                 UnityEngine.SystemInfo.graphicsDeviceName ?? "",
                 @"RTX\s*[23]0\d\d", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        private static string ProblemText(int code, string d, bool ru)
+        private static string ProblemText(int code, string detail, bool ru)
         {
-            var suffix = d.Length > 0 ? " (" + d + ")" : "";
+            var suffix = detail.Length > 0 ? " (" + detail + ")" : "";
             switch (code)
             {
                 case -4: return ru
@@ -377,14 +377,14 @@ namespace ValheimFrameGen
                 : !_native ? -2
                 : VFG_Ready() == -1 ? -1
                 : VFG_FrameGenProblem(_problemText, _problemText.Length);
-            var d = code > 0 ? System.Text.Encoding.ASCII.GetString(_problemText, 0,
+            var detail = code > 0 ? System.Text.Encoding.ASCII.GetString(_problemText, 0,
                 System.Math.Max(0, System.Array.IndexOf(_problemText, (byte)0))) : "";
-            var told = code + " " + d;
+            var told = code + " " + detail;
             if (code == 0 || told == _told) return;
             _told = told;
             ValheimMods.Shared.SettingsText.ReadLanguage();
-            var line = ProblemText(code, d, ValheimMods.Shared.SettingsLanguage.Russian);
-            _self.Logger.LogWarning("frame generation unavailable: " + ProblemText(code, d, false));
+            var line = ProblemText(code, detail, ValheimMods.Shared.SettingsLanguage.Russian);
+            _self.Logger.LogWarning("frame generation unavailable: " + ProblemText(code, detail, false));
             MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, line);
         }
         private static void SendTechnology()
