@@ -306,7 +306,7 @@ namespace ValheimFrameGen
                 if (!_upscaling) return;
                 var camera = MainCamera();
                 if (!camera || __instance.gameObject != camera.gameObject || !camera.targetTexture) return;
-                var taa = Taa(__instance);
+                var taa = PostTaa(__instance);
                 var taaOn = taa != null && taa.active;
                 var projection = taaOn ? camera.nonJitteredProjectionMatrix : camera.projectionMatrix;
                 var jitter = NextJitter(camera.pixelHeight);
@@ -420,8 +420,6 @@ namespace ValheimFrameGen
                 if (image) image.texture = _final;
             }
 
-            private static readonly AccessTools.FieldRef<PostProcessingBehaviour, TaaComponent> Taa
-                = AccessTools.FieldRefAccess<PostProcessingBehaviour, TaaComponent>("m_Taa");
             /// <summary>
             /// Transpiler results by method name, read by KeepSizeReadsTogether.
             /// </summary>
