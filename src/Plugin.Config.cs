@@ -36,7 +36,7 @@ namespace ValheimFrameGen
                     "DLSS/Super Resolution", "DLSS/Upscaling technology", "DLSS/Model preset",
                     "DLSS/Frame Generation", "DLSS/Frame Generation technology",
                 }),
-                ("1 - DLSS / FSR", "Latency", null as string, new[] { "Latency/Low Latency", "Latency/Frame limit", "Latency/Overlay key", "Latency/Overlay position", "Latency/Overlay color" }),
+                ("1 - DLSS / FSR", Latency, null as string, new[] { "Latency/Low Latency", "Latency/Frame limit", "Latency/Overlay key", "Latency/Overlay position", "Latency/Overlay color" }),
             },
         };
 

@@ -24,7 +24,7 @@ namespace ValheimFrameGen
         {
             _self = this;
             if (Sm86Installed())
-                base.Logger.LogInfo("dlssg_for_sm86 is beside the game: frame generation through its runtime, up to 4x");
+                Logger.LogInfo("dlssg_for_sm86 is beside the game: frame generation through its runtime, up to 4x");
             // Settings must be bound before BindUpscaling subscribes to their change events.
             BindSettings();
             BindUpscaling();

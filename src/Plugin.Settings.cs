@@ -55,7 +55,7 @@ namespace ValheimFrameGen
                     + "NVIDIA DLSS Frame Generation needs an RTX 40 or newer; RTX 20 and 30 with the third-party dlssg_for_sm86 (github.com/sdli1995/dlssg_for_sm86/releases). "
                     + "AMD FSR Frame Generation runs on any GPU and generates one frame (2x); it looks best from about 60 rendered frames per second.",
                     new AcceptableValueListCapped(MultiFrameGen() ? FrameGenModes : FrameGenModes.Take(2).ToArray())));
-            Plugin._self.Logger.LogInfo($"Frame Generation modes on {SystemInfo.graphicsDeviceName}: {string.Join(", ", ((AcceptableValueList<string>)_frameGen.Description.AcceptableValues).AcceptableValues)}; set to {_frameGen.Value}");
+            _self.Logger.LogInfo($"Frame Generation modes on {SystemInfo.graphicsDeviceName}: {string.Join(", ", ((AcceptableValueList<string>)_frameGen.Description.AcceptableValues).AcceptableValues)}; set to {_frameGen.Value}");
             _fgTech = Layout.Bind(Config, Dlss, "Frame Generation technology", "Auto",
                 new ConfigDescription(
                     "Which frame generation runs. Auto: NVIDIA DLSS Frame Generation where it runs (RTX 40 and newer, or RTX 20 and 30 with dlssg_for_sm86), AMD FSR Frame Generation on any other GPU. "
@@ -100,7 +100,7 @@ namespace ValheimFrameGen
                     if (!latencyBound && Array.IndexOf(ReflexModes, legacy) >= 0) _reflex.Value = legacy;
                     orphaned.Remove(reflexKey);
                     Config.Save();
-                    Plugin._self.Logger.LogInfo($"Latency: NVIDIA Reflex Low Latency = {legacy} carried over to Low Latency = {_reflex.Value}");
+                    _self.Logger.LogInfo($"Latency: NVIDIA Reflex Low Latency = {legacy} carried over to Low Latency = {_reflex.Value}");
                 }
             }
             // No settings window is offered without a graphics device.
@@ -111,13 +111,13 @@ namespace ValheimFrameGen
                     undoReferences: new[] { 0x76E300, 0x3D5500 },
                     select: 50);
             }
-            catch (Exception e) { Plugin._self.Logger.LogWarning("The settings window could not be offered: " + e.Message); }
+            catch (Exception e) { _self.Logger.LogWarning("The settings window could not be offered: " + e.Message); }
         }
 
         private void Start()
         {
             try { ValheimMods.Shared.SettingsHub.Elect(); }
-            catch (Exception e) { Plugin._self.Logger.LogWarning("The settings window could not be elected: " + e.Message); }
+            catch (Exception e) { _self.Logger.LogWarning("The settings window could not be elected: " + e.Message); }
         }
 
         private sealed class AcceptableValueListCapped : AcceptableValueList<string>
